@@ -2,6 +2,7 @@ using Core.Exceptions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Platform.ReceiptPipeline.Audit.Contracts;
+using AuditRecordsSaveEvent = Platform.ReceiptPipeline.Audit.Contracts.AuditRecordsSaveEvent;
 using Platform.ReceiptPipeline.Conveyor.Exceptions;
 using Platform.ReceiptPipeline.Conveyor.ProcessPipeline.BigQueryExport;
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Platform.ReceiptPipeline.Audit.Contracts;
+using AuditRecordsSaveEvent = Platform.ReceiptPipeline.Audit.Contracts.AuditRecordsSaveEvent;
 using Platform.ReceiptPipeline.Conveyor.Events;
 using MediatR;
 using Platform.ReceiptPipeline.Conveyor.ProcessPipeline.GetUniversalContainer;

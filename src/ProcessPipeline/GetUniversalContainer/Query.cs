@@ -34,7 +34,7 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
         // as the 4.0 enum and mapped through the converter.
         SpecifierType docSpecifierType = receiptProcessingRequestContainer.ContainerVersion == Core.Contracts.Receipt.ReceiptProcessingContainerVersion._4_1
             ? receiptRegistrationRequestWithVersion.DocumentSpecifier.Type
-            : await _mediator.Send(new V4_0_DocumentSpecifierTypeConvert.Query(receiptRegistrationRequestWithVersion.DocumentSpecifier.Type), cancellationToken);
+            : await _mediator.Send(new V4_0_DocumentSpecifierTypeConvert.Query((V4_0SpecifierType)receiptRegistrationRequestWithVersion.DocumentSpecifier.Type), cancellationToken);
         // QrText comes from the specifier itself for QR scans and from AdditionalProperties for
         // inline receipts; universal and unknown types have no QR text.
         var documentSecretCode = docSpecifierType switch

@@ -46,7 +46,7 @@ public sealed class CommandHandler : IRequestHandler<Command, IReadOnlyCollectio
 
 		// Russian receipts must carry the user INN and KKT registration id properties; the indexer
 		// throws if either is absent.
-		if (request.Document.Localization == Localization.Russian)
+		if (request.Document.Localization == Receipts.Primitives.Localizations.Localization.Russian)
 		{
 			command.AdditionalInfo = new AdditionalInfo
 			{

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Platform.Products.FacetClassifier.Contracts.FacetsMatching;
 using Platform.ReceiptPipeline.Conveyor.ProcessPipeline.BigQueryExport;
-using Platform.ReceiptPipeline.Conveyor.ProcessPipeline.ProcessDocuments;
 using Platform.ReceiptPipeline.Primitives.Audit;
 using Platform.ReceiptPipeline.Primitives.Audit.FacetsClasses;
 using Platform.ReceiptPipeline.Audit.Contracts;

@@ -7,6 +7,8 @@ using Platform.ReceiptRequests.Contracts.SaveReceiptProcessingResult;
 
 namespace Platform.ReceiptPipeline.Conveyor.ProcessPipeline.WriteResult.ToPlatform;
 
+using Command = Platform.ReceiptRequests.Contracts.SaveReceiptProcessingResult.Command;
+
 public sealed class EventHandler(
     IMediator mediator,
     IDocumentLocker documentLocker,

@@ -24,7 +24,7 @@ public class Validator : AbstractValidator<Container>, INamedValidator<Container
     {
         // Only this one key is requested, and the same literal is read back below, so both must
         // change together.
-        var query = new Query(publisherId, new[] { "publisherSettings.documentCurrency" });
+        var query = new Platform.Publishers.Contracts.PublishersConfigurations.GetProperties.Query(publisherId, new[] { "publisherSettings.documentCurrency" });
 
         var publisherConfigurations = await _mediator.Send(query);
         publisherConfigurations.TryGetValue("publisherSettings.documentCurrency", out var documentCurrency);

@@ -6,12 +6,13 @@ using Platform.ReceiptFullBodyReceiver.Contracts.Pipeline.ProcessRequestId;
 using Platform.ReceiptPipeline.Audit.Contracts;
 using Platform.ReceiptPipeline.Audit.Contracts.AuditRecordsSaveEvent;
 using Platform.Receipts.Contracts.Qr.GetDocument;
-using Command = Platform.ReceiptPipeline.Conveyor.ProcessPipeline.WriteResult.Command;
 using ProcessRequestIdCommand = Platform.ReceiptFullBodyReceiver.Contracts.Pipeline.ProcessRequestId.Command;
 using Status = Platform.Receipts.Contracts.Qr.GetDocument.Status;
 using AuditStatus = Platform.ReceiptPipeline.Audit.Contracts.Status;
 
 namespace Platform.ReceiptPipeline.Conveyor.ProcessPipeline.SetDocument.FromFns.TryGetReceipt;
+
+using Command = Platform.ReceiptPipeline.Conveyor.ProcessPipeline.WriteResult.Command;
 
 /// <summary>
 /// Handles one attempt to fetch a receipt document by QR text; a not-found result is retried by
