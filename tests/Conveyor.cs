@@ -19,12 +19,13 @@ public sealed class Conveyor : IDisposable
 
     private readonly StringWriter _output = new();
 
+    /// <param name="settings">Key=Value, where {publisher} stands for PublisherId.</param>
     public Conveyor(Action<IServiceCollection>? configure = null, params string[] settings)
     {
         var configuration = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
             .AddInMemoryCollection(settings.Append("Stubs:DataPath=" + DataPath)
-                .Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => (string?)x[1]))
+                .Select(x => x.Replace("{publisher}", PublisherId.ToString()).Split('=', 2)).ToDictionary(x => x[0], x => (string?)x[1]))
             .Build();
         var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(configuration).AddConveyor(configuration);
         configure?.Invoke(services);
