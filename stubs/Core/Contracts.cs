@@ -1,5 +1,5 @@
 // Stand-in for the maker's Core.Contracts library: the receipt, credential and container-version
-// types that the conveyor reads and writes, with the QR text parsed and built back for real.
+// types that the conveyor reads and writes.
 using Platform.Receipts.Primitives.QrCodes;
 
 namespace Core.Contracts

@@ -51,13 +51,13 @@ public sealed class Bus(IServiceProvider services, ILogger<Bus> logger)
 
             try
             {
-                var envelope = JsonConvert.DeserializeObject<JObject>(line, Stubs.StubData.Settings)!;
+                var envelope = JsonConvert.DeserializeObject<JObject>(line, Stubs.StubData.Settings);
                 var typeName = (string)envelope["type"];
                 var type = AppDomain.CurrentDomain.GetAssemblies()
                                .Select(assembly => assembly.GetType(typeName))
                                .FirstOrDefault(x => x is not null)
                            ?? throw new InvalidOperationException($"Unknown message type {typeName}");
-                var message = envelope["body"]!.ToObject(type);
+                var message = envelope["body"].ToObject(type);
 
                 using var scope = services.CreateScope();
                 var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
@@ -67,7 +67,7 @@ public sealed class Bus(IServiceProvider services, ILogger<Bus> logger)
                 }
                 else
                 {
-                    await mediator.Send(message!);
+                    await mediator.Send(message);
                 }
             }
             catch (Exception exception)
