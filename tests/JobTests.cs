@@ -88,20 +88,22 @@ public class JobTests
     }
 
     [Fact]
-    public async Task ReceiptNotFoundYetIsRetriedUntilMaximumTriesThenFoundIsProcessedAgain()
+    public async Task ReceiptNotFoundYetIsSentBackForRetryUntilMaximumTriesThenFoundIsProcessedAgain()
     {
         using var conveyor = new Conveyor(null, "TryGetReceipt:MaximumTries=3");
         object Event(string qrText) => new
         {
             container = new { request = new { qrText }, publisher = new { id = conveyor.PublisherId }, receivingInfo = new { requestId = conveyor.RequestId } },
             initiallyProcessedAt = DateTimeOffset.UtcNow,
-            triedToProcessTimes = 1
+            triedToProcessTimes = 2
         };
 
         var notFound = await conveyor.Send<Event>(Event(Conveyor.QrText));
 
-        Assert.Equal(3, notFound.Count(x => ((string)x["type"]!).EndsWith("AuditRecordSaveEvent")));
-        Assert.Equal("Pending", Enum.GetName((Core.Contracts.Receipt.ReceiptProcessingStatus)(int)notFound.Message("SendResultEvent")["body"]!["ReceiptStatus"]!));
+        var retry = notFound.Message("TemporaryNotFound.Event")["body"]!;
+        Assert.Equal(3, (int)retry["TriedToProcessTimes"]!);
+        var lastTry = await conveyor.Send<ProcessPipeline.SetDocument.FromFns.TryGetReceipt.TemporaryNotFound.Event>(retry);
+        Assert.Equal("Pending", Enum.GetName((Core.Contracts.Receipt.ReceiptProcessingStatus)(int)lastTry.Message("SendResultEvent")["body"]!["ReceiptStatus"]!));
 
         conveyor.With("tax-service.json", new Dictionary<string, object> { [Conveyor.QrText] = new { status = "Succeeded" } });
         var found = await conveyor.Send<Event>(Event(Conveyor.QrText));

@@ -135,10 +135,11 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData(3, 0, null, ReceiptProcessingStatus.Pending)]
-    [InlineData(1, 120, null, ReceiptProcessingStatus.Pending)]
-    [InlineData(1, 0, "InvalidReceiptData", ReceiptProcessingStatus.Failed)]
-    public async Task RetryEndsAtItsLimitsOrOnAnotherAnswer(int tries, int minutesAgo, string? status, ReceiptProcessingStatus receiptStatus)
+    [InlineData(3, 0, null, "SendResultEvent", ReceiptProcessingStatus.Pending)]
+    [InlineData(1, 120, null, "SendResultEvent", ReceiptProcessingStatus.Pending)]
+    [InlineData(5, 0, null, "TemporaryNotFound.Event", ReceiptProcessingStatus.Pending)]
+    [InlineData(1, 0, "InvalidReceiptData", "SendResultEvent", ReceiptProcessingStatus.Failed)]
+    public async Task RetryEndsAtItsLimitsOrOnAnotherAnswer(int tries, int minutesAgo, string? status, string message, ReceiptProcessingStatus receiptStatus)
     {
         using var conveyor = new Conveyor(null, "TryGetReceipt:MaximumTries=3", "TryGetReceipt:MaximumTimeToLive=01:00:00");
         conveyor.With("tax-service.json", new Dictionary<string, object> { [Conveyor.QrText] = new { status = status ?? "NotFound" } });
@@ -151,7 +152,8 @@ public class RuleTests
         });
 
         Assert.Single(messages, x => ((string)x["type"]!).EndsWith("AuditRecordSaveEvent"));
-        Assert.Equal((int)receiptStatus, (int)messages.Message("SendResultEvent")["body"]!["ReceiptStatus"]!);
+        Assert.Equal(message == "SendResultEvent", messages.Any(x => ((string)x["type"]!).EndsWith("PlatformWriteEvent")));
+        Assert.Equal((int)receiptStatus, (int)messages.Message(message)["body"]!.SelectTokens("$..ReceiptStatus").First());
     }
 
     [Theory]

@@ -1,7 +1,8 @@
 // Stand-in for the maker's RabbitMQ transport (Core.RabbitMqTransport): messages travel on the
 // standard streams, one JSON object a line. In, on standard input:
 // {"type":"<full .NET type name>","body":{...}}, each handled in its own DI scope. Out, on standard
-// output: {"type":"...","routingKey":"...","body":{...}}. Logs go to standard error.
+// output: {"type":"...","routingKey":"...","body":{...}}, and every notification published while a
+// message is handled. Logs go to standard error.
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -60,14 +61,14 @@ public sealed class Bus(IServiceProvider services, ILogger<Bus> logger)
                 var message = envelope["body"].ToObject(type);
 
                 using var scope = services.CreateScope();
-                var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
                 if (message is INotification notification)
                 {
-                    await mediator.Publish(notification);
+                    // Only a message read from input reaches the conveyor's own handlers.
+                    await new Mediator(scope.ServiceProvider.GetRequiredService<ServiceFactory>()).Publish(notification);
                 }
                 else
                 {
-                    await mediator.Send(message);
+                    await scope.ServiceProvider.GetRequiredService<IMediator>().Send(message);
                 }
             }
             catch (Exception exception)
@@ -88,20 +89,16 @@ public sealed class BusPublisher<T>(Bus bus) : IBusPublisher<T>
 }
 
 /// <summary>
-/// Hands a notification that no handler of the conveyor takes on to the bus.
+/// Hands every notification that the conveyor publishes while it handles a message on to the bus;
+/// a retry that the conveyor publishes is handled when it is sent back in.
 /// </summary>
 public sealed class BusMediator(ServiceFactory serviceFactory, Bus bus) : Mediator(serviceFactory)
 {
-    protected override async Task PublishCore(IEnumerable<Func<INotification, CancellationToken, Task>> allHandlers,
+    protected override Task PublishCore(IEnumerable<Func<INotification, CancellationToken, Task>> allHandlers,
         INotification notification, CancellationToken cancellationToken)
     {
-        var handlers = allHandlers.ToList();
-        if (handlers.Count == 0)
-        {
-            bus.Write(notification);
-        }
-
-        await base.PublishCore(handlers, notification, cancellationToken);
+        bus.Write(notification);
+        return Task.CompletedTask;
     }
 }
 
