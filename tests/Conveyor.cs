@@ -17,6 +17,17 @@ public sealed class Conveyor : IDisposable
 {
     public const string QrText = "t=20261201T0930&s=185.50&fn=9960440300000001&i=1001&fp=1234567801&n=1";
 
+    public const string UzbekQrText = "https://ofd.soliq.uz/check?t=UZ170703100001&r=4411&c=20261213173000&s=331122334455";
+
+    /// <summary>
+    /// What the tax service tells of UzbekQrText, in the shape of GetDocumentInfo.Response.
+    /// </summary>
+    public static readonly object UzbekQrInfo = new
+    {
+        qrType = "Uzbekistan", localization = new { localityId = 860, languageId = 1091 },
+        requisites = new { createdAt = "2026-12-13T17:30:00+05:00", total = 15000m }, currency = "UZS"
+    };
+
     private readonly StringWriter _output = new();
 
     /// <param name="settings">Key=Value, where {publisher} stands for PublisherId.</param>

@@ -56,17 +56,27 @@ public class JobTests
     }
 
     [Fact]
-    public async Task UzbekistanReceiptOfVersion40IsFetchedByQrText()
+    public async Task UzbekistanReceiptOfVersion40IsTheProvidersDocumentFoundByQrText()
     {
-        using var conveyor = new Conveyor().WithRussianReceipt(new { type = 6, specifier = Conveyor.QrText }, "_4_0");
-        conveyor.With("tax-service.json", new Dictionary<string, object> { [Conveyor.QrText] = new { status = "Succeeded", receiptId = conveyor.ReceiptId } });
+        using var conveyor = new Conveyor().WithRussianReceipt(new { type = 6, specifier = Conveyor.UzbekQrText }, "_4_0");
+        var documentId = Guid.NewGuid();
+        conveyor.With("tax-service.json", new Dictionary<string, object> { [Conveyor.UzbekQrText] = new { status = "Succeeded", documentId, qrInfo = Conveyor.UzbekQrInfo } })
+            .With("universal-documents.json", new Dictionary<Guid, object>
+            {
+                [documentId] = new
+                {
+                    type = "OtherProvider", localization = new { localityId = 860, languageId = 1091 }, currency = "UZS", total = 15000m,
+                    items = new[] { new { name = "Milk", price = 15000m, total = 15000m, properties = new { } } }, properties = new { }
+                }
+            });
 
         var messages = await conveyor.Receive<Events.UzbekistanFnsReceived.Event>();
 
         var result = messages.Message("SendResultEvent")["body"]!;
-        Assert.Equal(Conveyor.QrText, (string)result["Request"]!["QrText"]!);
-        Assert.Equal(2, result["Document"]!["Items"]!.Count());
+        Assert.Equal(documentId, (Guid)result["Document"]!["Id"]!);
+        Assert.Equal(JTokenType.Null, result["Retailer"]!.Type);
         Assert.Equal("MILK", (string)result["Promo"]!.Single()["CampaignCode"]!);
+        Assert.Contains(messages.Audit(), x => (int)x["EventType"]! == (int)Audit.Contracts.EventType.RussianFnsInvalidReceiptData);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ using V4_0SpecifierType = Platform.ReceiptPipeline.Conveyor.ProcessPipeline.GetU
 using Command = Platform.Campaigns.Contracts.ProcessCampaigns.Command;
 using Result = Platform.Campaigns.Contracts.ProcessCampaigns.Result;
 using QrValidation = Platform.ReceiptPipeline.Conveyor.ProcessPipeline.GetValidationResults.Validators.GetRussianQrValidationResult;
+using Type = Platform.Receipts.Primitives.Documents.Type;
 
 namespace Platform.ReceiptPipeline.Conveyor.Tests;
 
@@ -36,18 +37,26 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("Failed", "NotFoundEvent", ReceiptProcessingStatus.Incomplete, 1)]
-    [InlineData("InvalidReceiptData", "SendResultEvent", ReceiptProcessingStatus.NotRetrieved, null)]
-    public async Task TaxServiceAnswerBrakesOrWritesAPlaceholder(string status, string message, ReceiptProcessingStatus receiptStatus, int? level)
+    [InlineData("Failed", Type.RussianFns, "RUB", "NotFoundEvent", ReceiptProcessingStatus.Incomplete, 1)]
+    [InlineData("InvalidReceiptData", Type.RussianFns, "RUB", "SendResultEvent", ReceiptProcessingStatus.NotRetrieved, null)]
+    [InlineData("Failed", Type.OtherProvider, "UZS", "NotFoundEvent", ReceiptProcessingStatus.Incomplete, 1)]
+    public async Task TaxServiceAnswerBrakesOrWritesAPlaceholder(string status, Type type, string currency, string message, ReceiptProcessingStatus receiptStatus, int? level)
     {
-        using var conveyor = new Conveyor().WithRussianReceipt(new { type = "RussianFnsQr", specifier = Conveyor.QrText });
-        conveyor.With("tax-service.json", new Dictionary<string, object> { [Conveyor.QrText] = new { status } });
+        var qrText = type == Type.OtherProvider ? Conveyor.UzbekQrText : Conveyor.QrText;
+        using var conveyor = new Conveyor().WithRussianReceipt(new { type = "RussianFnsQr", specifier = qrText });
+        conveyor.With("tax-service.json", new Dictionary<string, object?>
+        {
+            [qrText] = new { status, qrInfo = type == Type.OtherProvider ? Conveyor.UzbekQrInfo : null }
+        });
 
         var messages = await conveyor.Receive<Events.RussianFnsReceived.Event>();
 
         Assert.EndsWith(message, (string)messages[0]["type"]!);
         Assert.Equal((int)receiptStatus, (int)messages[0].SelectTokens("$..ReceiptStatus").First());
-        Assert.Empty(messages[0].SelectTokens("$..Document.Items").First());
+        var document = messages[0].SelectTokens("$..Document").First();
+        Assert.Equal((int)type, (int)document["Type"]!);
+        Assert.Equal(currency, (string)document["Currency"]!);
+        Assert.Empty(document["Items"]!);
         Assert.Equal(level, conveyor.Level());
     }
 

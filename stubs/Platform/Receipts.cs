@@ -1,6 +1,6 @@
 // Stand-in for the maker's receipts library and receipts service (Platform.Receipts.*): documents
 // built from tax-service receipts for real; stored receipts, universal documents and the tax
-// service's answers by QR text read from the Stubs:DataPath files.
+// service's answers by QR text (with another provider's QR info) read from the Stubs:DataPath files.
 using System.Globalization;
 using Core.Contracts.Receipt;
 using MediatR;
@@ -186,7 +186,8 @@ namespace Platform.Receipts.Contracts.Qr.GetDocumentInfo
 {
     public enum QrType
     {
-        Russian
+        Russian,
+        Uzbekistan
     }
 
     public record Requisites(DateTimeOffset CreatedAt, decimal Total);
@@ -196,12 +197,19 @@ namespace Platform.Receipts.Contracts.Qr.GetDocumentInfo
     public record Query(string QrText) : IRequest<Response>;
 
     /// <summary>
-    /// Reads the QR text as a Russian receipt's; a text it cannot read throws FormatException.
+    /// The qrInfo that the tax service's answer for the QR text holds; else reads the QR text as a
+    /// Russian receipt's, and a text it cannot read throws FormatException.
     /// </summary>
-    public sealed class QueryHandler : IRequestHandler<Query, Response>
+    public sealed class QueryHandler(StubData data) : IRequestHandler<Query, Response>
     {
         public Task<Response> Handle(Query request, CancellationToken cancellationToken)
         {
+            if (data.Read<Dictionary<string, GetDocument.Answer>>("tax-service.json").TryGetValue(request.QrText ?? "", out var answer)
+                && answer.QrInfo is not null)
+            {
+                return Task.FromResult(answer.QrInfo);
+            }
+
             var credentials = ReceiptCredentials.FromQrString(request.QrText);
             return Task.FromResult(new Response(QrType.Russian, Localization.Russian,
                 new Requisites(new DateTimeOffset(credentials.DateTime, TimeSpan.Zero), credentials.TotalSum), "RUB"));
@@ -227,9 +235,10 @@ namespace Platform.Receipts.Contracts.Qr.GetDocument
     public record Query(Guid PublisherId, string QrText) : IRequest<Response>;
 
     /// <summary>
-    /// An answer of tax-service.json: a found receipt is one of russian-receipts.json.
+    /// An answer of tax-service.json: a found receipt is one of russian-receipts.json, or a document
+    /// of universal-documents.json; a QR text of another provider carries its qrInfo.
     /// </summary>
-    public record Answer(Status Status, Guid? ReceiptId, string ErrorMessage);
+    public record Answer(Status Status, Guid? ReceiptId, Guid? DocumentId, string ErrorMessage, GetDocumentInfo.Response QrInfo);
 
     /// <summary>
     /// The tax service's stored answer for the QR text; a QR text it does not hold is NotFound.
@@ -243,9 +252,11 @@ namespace Platform.Receipts.Contracts.Qr.GetDocument
                 return new Response(Status.NotFound, null, $"No receipt for {request.QrText}");
             }
 
-            var document = answer.ReceiptId is { } receiptId
-                ? Document.FromRussianFnsReceipt(await mediator.Send(new RussianFns.GetById.Query(receiptId), cancellationToken))
-                : null;
+            var document = answer.DocumentId is { } documentId
+                ? await mediator.Send(new Universal.GetById.Query(documentId), cancellationToken)
+                : answer.ReceiptId is { } receiptId
+                    ? Document.FromRussianFnsReceipt(await mediator.Send(new RussianFns.GetById.Query(receiptId), cancellationToken))
+                    : null;
 
             return new Response(answer.Status, document, answer.ErrorMessage);
         }
