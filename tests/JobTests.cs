@@ -15,7 +15,7 @@ public class JobTests
     [Fact]
     public async Task RussianReceiptIsProcessedAndWritten()
     {
-        using var conveyor = new Conveyor().WithRussianReceipt(new { type = "RussianFnsInline" });
+        using var conveyor = new Conveyor(null, "DeniedInnsForPublisher:1:PublisherId={publisher}").WithRussianReceipt(new { type = "RussianFnsInline" });
 
         var messages = await conveyor.Receive<Events.RussianFnsReceived.Event>();
 

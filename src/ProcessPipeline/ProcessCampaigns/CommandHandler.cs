@@ -177,7 +177,10 @@ public sealed class CommandHandler : IRequestHandler<Command, Result>
         }
         catch (Exception e)
         {
-            SetPerformanceMetrics(timer, audit);
+            if (timer.IsRunning)
+            {
+                SetPerformanceMetrics(timer, audit);
+            }
             audit.Add(new AuditRecordInfo("ExceptionType", e.GetType().ToString()));
             audit.Add(new AuditRecordInfo("Message", e.Message));
             await _context.AddAuditEvent(EventType.ProcessingCampaigns, Status.Error, [.. audit]);

@@ -42,6 +42,6 @@ public sealed class Validator : AbstractValidator<Container>, INamedValidator<Co
     {
         // Single throws if two option entries share a PublisherId, so each publisher must appear
         // at most once; the When guard ensures at least one exists.
-        return !_options.Single(p => p.PublisherId == publisherId).DeniedInns.Contains(inn);
+        return !(_options.Single(p => p.PublisherId == publisherId).DeniedInns?.Contains(inn) ?? false);
     }
 }
