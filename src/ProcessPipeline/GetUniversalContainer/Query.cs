@@ -37,7 +37,7 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
             : await _mediator.Send(new V4_0_DocumentSpecifierTypeConvert.Query((V4_0SpecifierType)receiptRegistrationRequestWithVersion.DocumentSpecifier.Type), cancellationToken);
         // QrText comes from the specifier itself for QR scans and from AdditionalProperties for
         // inline receipts; universal and unknown types have no QR text.
-        var documentSecretCode = docSpecifierType switch
+        var qrText = docSpecifierType switch
         {
             SpecifierType.RussianFnsQr => receiptRegistrationRequestWithVersion.DocumentSpecifier.Specifier.ToString(),
             SpecifierType.RussianFnsInline => receiptRegistrationRequestWithVersion.AdditionalProperties?.QrText,
@@ -55,7 +55,7 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
                 CustomerId = receiptRegistrationRequestWithVersion.CustomerId,
                 ScanId = receiptRegistrationRequestWithVersion.ScanId,
                 Promo = receiptRegistrationRequestWithVersion.Promo,
-                QrText = documentSecretCode,
+                QrText = qrText,
                 DocumentSpecifier = receiptRegistrationRequestWithVersion.AdditionalProperties?.DocumentSpecifier,
                 ScannedAt = receiptRegistrationRequestWithVersion.ScannedAt
             },
