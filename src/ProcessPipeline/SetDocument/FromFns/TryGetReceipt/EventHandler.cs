@@ -74,7 +74,7 @@ public sealed class EventHandler : INotificationHandler<Event>
                 // The tries check is an exact equality, so a counter already past MaximumTries
                 // does not stop retries; only the time limit does then. With a TTL of 10 minutes,
                 // a first attempt at 12:00 gives up at or after 12:10.
-                if (notification.InitiallyProcessedAt + _options.MaximumTimeToLive <= DateTimeOffset.UtcNow || notification.TriedToProcessTimes - _options.MaximumTries == 0)
+                if (notification.InitiallyProcessedAt + _options.MaximumTimeToLive <= DateTimeOffset.UtcNow || notification.TriedToProcessTimes == _options.MaximumTries)
                 {
                     // Limit reached: the result is written with Pending status rather than Failed.
                     await _mediator.Send(new Command(container, null), CancellationToken.None);
