@@ -51,11 +51,9 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
                 legacyValidationResults[2].ValidationResult.IsValid &&
                 (legacyValidationResults[3].ValidationResult.IsValid || legacyValidationResults[4].ValidationResult.IsValid);
 
-            var legacyResult = new Result(
+            return new Result(
                 IsValid: isLegacyValid,
                 ValidationResults: legacyValidationResults);
-
-            return legacyResult;
         }
 
         var validator = new Validators.QrFullValidator();
@@ -63,7 +61,7 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
 
         // The full comparison reports a single named entry, so callers see one result here rather
         // than one per field.
-        var result = new Result(
+        return new Result(
             IsValid: validationResult.IsValid,
             ValidationResults: new List<NameValidationResult>
             {
@@ -71,8 +69,6 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
                     Name: validator.Name,
                     ValidationResult: validationResult)
             });
-
-        return result;
     }
 
     /// <summary>
